@@ -1,6 +1,8 @@
 #define DEBUG
 
 using System;
+using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.DirectX;
@@ -113,6 +115,148 @@ namespace PMDMikuDirect3d
         {
             public int[] Index;
             public Microsoft.DirectX.Vector3[] Position;
+        }
+
+        // PMDファイルの読み込み（PMDPath内のファイル名、リトルエンディアン）。位置はZoom倍してマーカーのmm単位にする。
+        public void Pmd_LoadPmdModel(string FileName)
+        {
+            Encoding sjis = Encoding.GetEncoding("shift_jis");
+            using (BinaryReader br = new BinaryReader(File.OpenRead(PMDPath + FileName)))
+            {
+                Func<int, string> ReadName = n =>
+                {
+                    byte[] b = br.ReadBytes(n);
+                    int end = Array.IndexOf(b, (byte)0);
+                    return sjis.GetString(b, 0, end < 0 ? n : end);
+                };
+                Func<Microsoft.DirectX.Vector3> ReadVector = () => new Microsoft.DirectX.Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
+                Func<float, Color> ReadColor = a => Color.FromArgb((int)(a * 255), (int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255));
+                int i, j;
+
+                //ヘッダー
+                PMDh.ID = ReadName(3);
+                PMDh.vNum = br.ReadSingle();
+                PMDh.ModelName = ReadName(20);
+                PMDh.CopyRight = ReadName(256);
+
+                //頂点
+                PMDv.nPoints = (int)br.ReadUInt32();
+                PMDv.OriginalVertex = new CustomVertex.PositionNormalTextured[PMDv.nPoints];
+                PMDv.UserVertex = new CustomVertex.PositionNormalTextured[PMDv.nPoints];
+                PMDv.UserVertex2 = new CustomVertex.PositionNormalTextured[PMDv.nPoints];
+                PMDv.Bone1Num = new short[PMDv.nPoints];
+                PMDv.Bone2Num = new short[PMDv.nPoints];
+                PMDv.BoneWeight = new byte[PMDv.nPoints];
+                PMDv.EdgeFlag = new byte[PMDv.nPoints];
+                for (i = 0; i < PMDv.nPoints; i++)
+                {
+                    PMDv.OriginalVertex[i].Position = Zoom * ReadVector();
+                    PMDv.OriginalVertex[i].Normal = ReadVector();
+                    PMDv.OriginalVertex[i].Tu = br.ReadSingle();
+                    PMDv.OriginalVertex[i].Tv = br.ReadSingle();
+                    PMDv.Bone1Num[i] = br.ReadInt16();
+                    PMDv.Bone2Num[i] = br.ReadInt16();
+                    PMDv.BoneWeight[i] = br.ReadByte();
+                    PMDv.EdgeFlag[i] = br.ReadByte();
+                }
+
+                //インデックス
+                PMDi.nIndex = (int)br.ReadUInt32();
+                PMDi.nPolygons = PMDi.nIndex / 3;
+                PMDi.IndexBuffer = new short[PMDi.nIndex];
+                for (i = 0; i < PMDi.nIndex; i++)
+                {
+                    PMDi.IndexBuffer[i] = br.ReadInt16();
+                }
+
+                //材質
+                PMDm.nMaterial = (int)br.ReadUInt32();
+                PMDm.Material = new Material[PMDm.nMaterial];
+                PMDm.ToonIndex = new byte[PMDm.nMaterial];
+                PMDm.EdgeFlag = new byte[PMDm.nMaterial];
+                PMDm.nPoints = new int[PMDm.nMaterial];
+                PMDm.TextureFileName = new string[PMDm.nMaterial];
+                PMDm.SphereMap = new bool[PMDm.nMaterial];
+                PMDm.SphereFlag = false;
+                for (i = 0; i < PMDm.nMaterial; i++)
+                {
+                    Color diffuse = ReadColor(1.0f);
+                    PMDm.Material[i].Diffuse = Color.FromArgb((int)(br.ReadSingle() * 255), diffuse);
+                    PMDm.Material[i].SpecularSharpness = br.ReadSingle();
+                    PMDm.Material[i].Specular = ReadColor(1.0f);
+                    PMDm.Material[i].Ambient = ReadColor(1.0f);
+                    PMDm.ToonIndex[i] = br.ReadByte();
+                    PMDm.EdgeFlag[i] = br.ReadByte();
+                    PMDm.nPoints[i] = (int)br.ReadUInt32();
+                    string name = ReadName(20);
+                    PMDm.TextureFileName[i] = (name == "") ? "" : PMDPath + name;
+                    PMDm.SphereMap[i] = name.EndsWith(".sph");
+                    PMDm.SphereFlag |= PMDm.SphereMap[i];
+                }
+
+                //ボーン
+                PMDb.nBone = br.ReadInt16();
+                PMDb.BoneName = new string[PMDb.nBone];
+                PMDb.ParentBoneIndex = new short[PMDb.nBone];
+                PMDb.ChildBoneIndex = new short[PMDb.nBone];
+                PMDb.BoneType = new byte[PMDb.nBone];
+                PMDb.Dummy = new short[PMDb.nBone];
+                PMDb.BoneHead = new Microsoft.DirectX.Vector3[PMDb.nBone];
+                for (i = 0; i < PMDb.nBone; i++)
+                {
+                    PMDb.BoneName[i] = ReadName(20);
+                    PMDb.ParentBoneIndex[i] = br.ReadInt16();
+                    PMDb.ChildBoneIndex[i] = br.ReadInt16();
+                    PMDb.BoneType[i] = br.ReadByte();
+                    PMDb.Dummy[i] = br.ReadInt16();
+                    PMDb.BoneHead[i] = Zoom * ReadVector();
+                }
+
+                //IKボーン
+                PMDIKb.nIKBone = br.ReadInt16();
+                PMDIKb.IKBoneIndex = new short[PMDIKb.nIKBone];
+                PMDIKb.IKTargetBoneIndex = new short[PMDIKb.nIKBone];
+                PMDIKb.IKChainLength = new byte[PMDIKb.nIKBone];
+                PMDIKb.Iterations = new short[PMDIKb.nIKBone];
+                PMDIKb.ControlWeight = new float[PMDIKb.nIKBone];
+                PMDIKb.IKChildBoneIndex = new PMD_IKChain[PMDIKb.nIKBone];
+                for (i = 0; i < PMDIKb.nIKBone; i++)
+                {
+                    PMDIKb.IKBoneIndex[i] = br.ReadInt16();
+                    PMDIKb.IKTargetBoneIndex[i] = br.ReadInt16();
+                    PMDIKb.IKChainLength[i] = br.ReadByte();
+                    PMDIKb.Iterations[i] = br.ReadInt16();
+                    PMDIKb.ControlWeight[i] = br.ReadSingle();
+                    PMDIKb.IKChildBoneIndex[i].Index = new short[PMDIKb.IKChainLength[i]];
+                    for (j = 0; j < PMDIKb.IKChainLength[i]; j++)
+                    {
+                        PMDIKb.IKChildBoneIndex[i].Index[j] = br.ReadInt16();
+                    }
+                }
+
+                //表情（0番はbase）
+                PMDs.nSkin = br.ReadInt16();
+                PMDs.SkinName = new string[PMDs.nSkin];
+                PMDs.nSkinPoints = new int[PMDs.nSkin];
+                PMDs.SkinType = new byte[PMDs.nSkin];
+                PMDs.SkinPointVector = new PMD_Vectors[PMDs.nSkin];
+                PMDs.SkinEffect = new float[PMDs.nSkin];
+                for (i = 0; i < PMDs.nSkin; i++)
+                {
+                    PMDs.SkinName[i] = ReadName(20);
+                    PMDs.nSkinPoints[i] = (int)br.ReadUInt32();
+                    PMDs.SkinType[i] = br.ReadByte();
+                    PMDs.SkinPointVector[i].Index = new int[PMDs.nSkinPoints[i]];
+                    PMDs.SkinPointVector[i].Position = new Microsoft.DirectX.Vector3[PMDs.nSkinPoints[i]];
+                    for (j = 0; j < PMDs.nSkinPoints[i]; j++)
+                    {
+                        PMDs.SkinPointVector[i].Index[j] = (int)br.ReadUInt32();
+                        PMDs.SkinPointVector[i].Position[j] = Zoom * ReadVector();
+                    }
+                }
+                PMDs.SkinSetData.Index = (int[])PMDs.SkinPointVector[0].Index.Clone();
+                PMDs.SkinSetData.Position = new Microsoft.DirectX.Vector3[PMDs.nSkinPoints[0]];
+            }
         }
 
         public string TextBuffer;
@@ -554,12 +698,12 @@ namespace PMDMikuDirect3d
                                     float m1 = view1.M12, m4 = view1.M22, m7 = view1.M32;
                                     float m2 = view1.M13, m5 = view1.M23, m8 = view1.M33;
 
-                                    // Only the normals in this material's range are sphere-mapped;
-                                    // the range runs from j for l positions, and the modulo keeps
-                                    // kk inside the vertex arrays.
+                                    // Only the vertices of this material's triangles are sphere-mapped;
+                                    // its index range runs from j for l positions, and the index buffer
+                                    // gives the vertex number kk at each position.
                                     for (k = j; k < j + l; k++)
                                     {
-                                        int kk = k % PMDv.nPoints;
+                                        int kk = PMDi.IndexBuffer[k];
                                         float nx = PMDv.UserVertex[kk].Normal.X;
                                         float ny = PMDv.UserVertex[kk].Normal.Y;
                                         float nz = PMDv.UserVertex[kk].Normal.Z;
