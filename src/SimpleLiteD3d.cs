@@ -130,7 +130,7 @@ namespace PMDMikuDirect3d
                     return sjis.GetString(b, 0, end < 0 ? n : end);
                 };
                 Func<Microsoft.DirectX.Vector3> ReadVector = () => new Microsoft.DirectX.Vector3(br.ReadSingle(), br.ReadSingle(), br.ReadSingle());
-                Func<float, Color> ReadColor = a => Color.FromArgb((int)(a * 255), (int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255));
+                Func<Color> ReadColor = () => Color.FromArgb((int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255), (int)(br.ReadSingle() * 255));
                 int i, j;
 
                 //ヘッダー
@@ -180,11 +180,11 @@ namespace PMDMikuDirect3d
                 PMDm.SphereFlag = false;
                 for (i = 0; i < PMDm.nMaterial; i++)
                 {
-                    Color diffuse = ReadColor(1.0f);
+                    Color diffuse = ReadColor();
                     PMDm.Material[i].Diffuse = Color.FromArgb((int)(br.ReadSingle() * 255), diffuse);
                     PMDm.Material[i].SpecularSharpness = br.ReadSingle();
-                    PMDm.Material[i].Specular = ReadColor(1.0f);
-                    PMDm.Material[i].Ambient = ReadColor(1.0f);
+                    PMDm.Material[i].Specular = ReadColor();
+                    PMDm.Material[i].Ambient = ReadColor();
                     PMDm.ToonIndex[i] = br.ReadByte();
                     PMDm.EdgeFlag[i] = br.ReadByte();
                     PMDm.nPoints[i] = (int)br.ReadUInt32();
