@@ -730,7 +730,7 @@ namespace PMDMikuDirect3d
                             }
                             // The materials occupy consecutive ranges of the index buffer in
                             // material order, and j is the running start position.
-                            _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, PMDv.nPoints - 1, j, l);
+                            _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, PMDv.nPoints, j, l / 3);
                             j += l;
                         }
 
@@ -758,7 +758,7 @@ namespace PMDMikuDirect3d
                             {
                                 _device.SetTexture(0, null);
                             }
-                            _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, PMDv.nPoints - 1, j, l);
+                            _device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, PMDv.nPoints, j, l / 3);
                             j += l;
                         }
                     }

@@ -1,4 +1,5 @@
-// Plain stand-in for the Microsoft.DirectX.Direct3D renderer: it keeps what the program sets and draws nothing.
+// Plain stand-in for the Microsoft.DirectX.Direct3D renderer: it keeps what the program sets, checks the ranges
+// of each draw and draws nothing.
 // Only the members that the program calls.
 using System;
 using System.Drawing;
@@ -164,7 +165,18 @@ namespace Microsoft.DirectX.Direct3D
         public void SetTexture(int stage, Texture texture) { }
         public void BeginScene() { }
         public void Clear(ClearFlags flags, Color color, float zdepth, int stencil) { }
-        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primCount) { }
+        // As a checking device does, a draw that reads past the index buffer or outside its vertex range fails.
+        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primCount)
+        {
+            short[] indices = (short[])Indices.Data;
+            for (int i = startIndex; i < startIndex + primCount * 3; i++)
+            {
+                if (i >= indices.Length || indices[i] < minVertexIndex || indices[i] >= minVertexIndex + numVertices)
+                {
+                    throw new InvalidOperationException("The draw reads outside the index buffer or the vertex range.");
+                }
+            }
+        }
         public void EndScene() { }
         public void Present() { }
         public void Dispose() { }

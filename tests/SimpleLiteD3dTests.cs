@@ -207,5 +207,9 @@ public class SimpleLiteD3dTests
             Assert.Equal(app.PMDv.OriginalVertex[v].Tu, app.PMDv.UserVertex2[v].Tu);
             Assert.Equal(app.PMDv.OriginalVertex[v].Tv, app.PMDv.UserVertex2[v].Tv);
         }
+
+        // Without sphere materials every material is drawn from the shared vertices.
+        app.PMDm.SphereFlag = false;
+        app.MainLoop();
     }
 }
