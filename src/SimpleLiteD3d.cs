@@ -316,10 +316,6 @@ namespace PMDMikuDirect3d
         // キャプチャした際のハンドル関数
         public void OnBuffer(CaptureDevice i_sender, double i_sample_time, IntPtr i_buffer, int i_buffer_len)
         {
-            int w = i_sender.video_width;
-            int h = i_sender.video_height;
-            int bp = w * (i_sender.video_bit_count / 8);
-
             // A single result instance is reused for every callback.
             NyARTransMatResult nyar_transmat = __OnBuffer_nyar_transmat;
             bool is_marker_enable;
