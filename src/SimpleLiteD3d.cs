@@ -684,15 +684,15 @@ namespace PMDMikuDirect3d
                                     break;
                                 case 2:
                                     _device.SetTexture(0, PMDm.Texture[i]);
-                                    Matrix view2 = _device.GetTransform(TransformType.View);
+                                    Matrix view = _device.GetTransform(TransformType.View);
                                     Matrix world = _device.GetTransform(TransformType.World);
-                                    Matrix view1 = world * view2;
+                                    Matrix worldView = world * view;
                                     // m0..m8 hold the 3x3 rotation part of world*view, read by
                                     // column, so that nx*m0+ny*m3+nz*m6 is the view-space x of the
                                     // normal in DirectX's row-vector convention.
-                                    float m0 = view1.M11, m3 = view1.M21, m6 = view1.M31;
-                                    float m1 = view1.M12, m4 = view1.M22, m7 = view1.M32;
-                                    float m2 = view1.M13, m5 = view1.M23, m8 = view1.M33;
+                                    float m0 = worldView.M11, m3 = worldView.M21, m6 = worldView.M31;
+                                    float m1 = worldView.M12, m4 = worldView.M22, m7 = worldView.M32;
+                                    float m2 = worldView.M13, m5 = worldView.M23, m8 = worldView.M33;
 
                                     // Only the vertices of this material's triangles are sphere-mapped;
                                     // its index range runs from j for l positions, and the index buffer
