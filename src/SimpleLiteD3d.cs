@@ -676,9 +676,9 @@ namespace PMDMikuDirect3d
                                     break;
                                 case 1:
                                     _device.SetTexture(0, PMDm.Texture[i]);
-                                    using (GraphicsStream gs2b = _vertexBuffer.Lock(0, 0, 0))
+                                    using (GraphicsStream gs2 = _vertexBuffer.Lock(0, 0, 0))
                                     {
-                                        gs2b.Write(PMDv.UserVertex);
+                                        gs2.Write(PMDv.UserVertex);
                                         _vertexBuffer.Unlock();
                                     }
                                     break;
@@ -716,9 +716,9 @@ namespace PMDMikuDirect3d
                                             PMDv.UserVertex2[kk].Tv = 0.5f * (1.0f - (nx * m1 + ny * m4 + nz * m7));
                                         }
                                     }
-                                    using (GraphicsStream gs2c = _vertexBuffer.Lock(0, 0, 0))
+                                    using (GraphicsStream gs2 = _vertexBuffer.Lock(0, 0, 0))
                                     {
-                                        gs2c.Write(PMDv.UserVertex2);
+                                        gs2.Write(PMDv.UserVertex2);
                                         _vertexBuffer.Unlock();
                                     }
                                     break;
