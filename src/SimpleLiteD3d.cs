@@ -365,7 +365,7 @@ namespace PMDMikuDirect3d
 
         private VertexBuffer _vertexBuffer = null;
         private IndexBuffer _indexBuffer = null;
-        private float rot3 = 0.0f;
+        private float angle = 0.0f;
         private float SkinEffect = 0.0f;
         private int SkinNumber = 1;
 
@@ -574,26 +574,26 @@ namespace PMDMikuDirect3d
 
                     move = Matrix.Translation(0.00f, -250.0f, 0.00f);
                     // Degrees are converted to radians.
-                    rotate = Matrix.RotationYawPitchRoll(rot3 / 180.0f * 3.141592f, 0, 0);
-                    rot3 += 2.0f;
+                    rotate = Matrix.RotationYawPitchRoll(angle / 180.0f * 3.141592f, 0, 0);
+                    angle += 2.0f;
                     // A full turn is 180 frames of 2 degrees. After each turn the next expression
                     // is chosen. Once SkinNumber is clamped to nSkin, the else branch below runs
                     // on every later frame.
-                    if (rot3 >= 360)
+                    if (angle >= 360)
                     {
-                        rot3 = 0.0f;
+                        angle = 0.0f;
                         SkinNumber++;
                         if (SkinNumber >= PMDs.nSkin)
                         { SkinNumber = PMDs.nSkin; }
                     }
                     // The integer modulo is taken before the division, so the effect ramps 0 to
-                    // about 0.99 while rot3 runs 0 to 178. For example, rot3 = 90 gives 0.5. At
+                    // about 0.99 while angle runs 0 to 178. For example, angle = 90 gives 0.5. At
                     // 180 it drops back to 0, it holds 0 through 270, and it holds 1 after that
                     // until the turn restarts.
-                    SkinEffect = (int)rot3 % 180 / 180.0f;
-                    if ((rot3 > 180) && (rot3 <= 270))
+                    SkinEffect = (int)angle % 180 / 180.0f;
+                    if ((angle > 180) && (angle <= 270))
                     { SkinEffect = 0.0f; }
-                    if ((rot3 > 270) && (rot3 <= 360))
+                    if ((angle > 270) && (angle <= 360))
                     { SkinEffect = 1.0f; }
                     // The working skin is reset from the base every frame, because
                     // SetFacialExpression adds offsets with += and they would otherwise pile up.
