@@ -23,8 +23,8 @@ namespace PMDMikuDirect3d
         /* PMD用フレームワーク変数 ----------------------------*/
         public struct PMD_Header                       // Pmdファイルヘッダー Pmd_LoadPmdModel で確保
         {
-            public string ID;       // モデルデータの開始位置　PmdData
-            public float vNum;  // モデルデータのサイズ　　　PmdData
+            public string ID;       // ファイル識別子 "Pmd"
+            public float vNum;  // バージョン
             public string ModelName;
             public string CopyRight;
         }
